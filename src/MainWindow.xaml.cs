@@ -27,6 +27,8 @@ namespace ROMForge.Windows
         private Stopwatch? fileStopwatch;
         private long totalBytesCopied = 0;
         private long totalBytesAllFiles = 0;
+        // The destination file that a pause cut short; it is copied again in full on resume.
+        private string? partialFile;
 
         public MainWindow()
         {
@@ -422,9 +424,9 @@ namespace ROMForge.Windows
             string driveRoot = cmbDrives.SelectedItem.ToString()!.Split(' ')[0];
             var di = new DriveInfo(driveRoot);
 
-            // Sums every enumerated file, including ones already copied before a pause.
+            // Sums the files from currentFileIndex on, so a resume counts only those still to copy.
             // AvailableFreeSpace reflects the current user's quota.
-            long totalBytesToCopy = filesToCopy.Sum(f => new FileInfo(f).Length);
+            long totalBytesToCopy = filesToCopy.Skip(currentFileIndex).Sum(f => new FileInfo(f).Length);
             long freeSpace = di.AvailableFreeSpace;
 
             if (freeSpace < totalBytesToCopy)
@@ -475,6 +477,7 @@ namespace ROMForge.Windows
             // Trailing separators are trimmed so the relative path starts at the platform folder.
             // For example, "D:\ROMs\SNES\a.sfc" maps to "E:\SNES\a.sfc".
             string sourceRoot = txtSource.Text.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            bool overwrite = chkOverwrite.IsChecked == true;
 
             // Sync progress bar to current file index (in case resuming)
             pbCopy.Value = currentFileIndex;
@@ -532,7 +535,15 @@ namespace ROMForge.Windows
                         // Build full destination path preserving folder structure
                         var dst = Path.Combine(driveRoot, relativePath);
 
-                        try
+                        // Without Overwrite a file already on the drive is left as it is, except the
+                        // one a pause cut short, which is this copy's own.
+                        bool keepExisting = !overwrite && dst != partialFile && File.Exists(dst);
+                        partialFile = null;
+                        if (keepExisting)
+                        {
+                            Dispatcher.Invoke(() => Log($"[SKIP] {relativePath} already exists."));
+                        }
+                        else try
                         {
                             // Ensure destination folder exists
                             string? dstDir = Path.GetDirectoryName(dst);
@@ -602,9 +613,8 @@ namespace ROMForge.Windows
                                         UpdateFilePercent(percent);
                                         lblFileSpeed.Text = $"{fileSpeed:F1} MB/s";
                                         lblOverallSpeed.Text = $"{overallSpeed:F1} MB/s";
-                                        // The hh specifier holds only the hours within a day, so
-                                        // an ETA of 26 hours displays as 02:00:00.
-                                        lblEta.Text = $"{eta:hh\\:mm\\:ss}";
+                                        // Whole hours, so an ETA of 26 hours displays as 26:00:00.
+                                        lblEta.Text = $"{(int)eta.TotalHours:00}:{eta:mm\\:ss}";
 
                                         double gbCopied = totalBytesCopied / 1024.0 / 1024.0 / 1024.0;
                                         double gbTotal  = totalBytesAllFiles / 1024.0 / 1024.0 / 1024.0;
@@ -618,6 +628,7 @@ namespace ROMForge.Windows
                         catch (OperationCanceledException)
                         {
                             // Stay on this file so it is copied again after resuming
+                            partialFile = dst;
                             i--;
                             // With i decremented, the loop's i++ lands on the same file again, and
                             // the check at the top of the loop then sees the cancelled token and
