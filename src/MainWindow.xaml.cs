@@ -162,6 +162,13 @@ namespace ROMForge.Windows
 
             foreach (var d in DriveInfo.GetDrives().Where(x => x.DriveType == DriveType.Removable))
             {
+                // A drive without media, such as an empty card reader slot, has no label or size.
+                if (!d.IsReady)
+                {
+                    cmbDrives.Items.Add($"{d.Name} (Not Ready)");
+                    continue;
+                }
+
                 var label = string.IsNullOrWhiteSpace(d.VolumeLabel) ? "No Label" : d.VolumeLabel;
                 // Integer division truncates, so 31,914,983,424 bytes shows as 29 GB, not 29.72.
                 cmbDrives.Items.Add($"{d.Name} ({label}) - {d.TotalSize / (1024 * 1024 * 1024)} GB");
@@ -423,6 +430,11 @@ namespace ROMForge.Windows
             // 2. SELECT CORRECT DRIVE ROOT
             string driveRoot = cmbDrives.SelectedItem.ToString()!.Split(' ')[0];
             var di = new DriveInfo(driveRoot);
+            if (!di.IsReady)
+            {
+                MessageBox.Show($"{driveRoot} is not ready.");
+                return;
+            }
 
             // Sums the files from currentFileIndex on, so a resume counts only those still to copy.
             // AvailableFreeSpace reflects the current user's quota.
@@ -535,6 +547,8 @@ namespace ROMForge.Windows
                         // Build full destination path preserving folder structure
                         var dst = Path.Combine(driveRoot, relativePath);
 
+                        long copiedBytes = 0;
+
                         // Without Overwrite a file already on the drive is left as it is, except the
                         // one a pause cut short, which is this copy's own.
                         bool keepExisting = !overwrite && dst != partialFile && File.Exists(dst);
@@ -552,7 +566,6 @@ namespace ROMForge.Windows
 
                             // Get file size for per-file progress
                             long fileSize = new FileInfo(src).Length;
-                            long copiedBytes = 0;
 
                             // Restarted for every file, so the file speed covers only the current
                             // file.
@@ -629,6 +642,8 @@ namespace ROMForge.Windows
                         {
                             // Stay on this file so it is copied again after resuming
                             partialFile = dst;
+                            // The copy restarts from the first byte, so its partial bytes leave the total.
+                            totalBytesCopied -= copiedBytes;
                             i--;
                             // With i decremented, the loop's i++ lands on the same file again, and
                             // the check at the top of the loop then sees the cancelled token and
