@@ -406,7 +406,7 @@ namespace ROMForge.Windows
                     return;
                 }
 
-                // 1. Get files from selected folders
+                // Get files from selected folders
                 filesToCopy = selectedPlatformDirs
                     .SelectMany(d => Directory.GetFiles(d, "*.*", SearchOption.AllDirectories))
                     .ToArray();
@@ -426,8 +426,7 @@ namespace ROMForge.Windows
                 return;
             }
 
-            // -------------------------------------------------
-            // 2. SELECT CORRECT DRIVE ROOT
+            // Select the drive root
             string driveRoot = cmbDrives.SelectedItem.ToString()!.Split(' ')[0];
             var di = new DriveInfo(driveRoot);
             if (!di.IsReady)
