@@ -334,7 +334,7 @@ namespace ROMForge.Windows
                             // but does not change the outcome.
                             if (process.ExitCode == 0)
                             {
-                                Log($"[OK] Format completed.");
+                                Log("[OK] Format completed.");
                                 SetStatus($"Format completed on {driveLetter}:");
                                 
                                 // Reset copy progress
@@ -653,7 +653,7 @@ namespace ROMForge.Windows
                         {
                             // Any other error is logged and the file is still counted as done
                             // below, so the copy moves on to the next file.
-                            Dispatcher.Invoke(() => Log($"[ERROR] {ex!.Message}"));
+                            Dispatcher.Invoke(() => Log($"[ERROR] {ex.Message}"));
                         }
 
                         // Update file index and progress bar
